@@ -191,7 +191,7 @@ namespace DoiChieuTT12
             using (StringWriter sw = new StringWriter())
             using (XmlTextWriter xw = new XmlTextWriter(sw))
             {
-                xw.Formatting = Formatting.Indented;
+                xw.Formatting = Formatting.None;
                 doc.WriteTo(xw);
                 return sw.ToString();
             }

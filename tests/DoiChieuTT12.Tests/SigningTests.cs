@@ -56,6 +56,7 @@ namespace DoiChieuTT12.Tests
             string once = XmlService.SignXml(xml, serial);
             AssertOneValidSignature(once, id);
             AssertOneValidSignature(XmlService.SignXml(once, serial), id);
+            AssertOneValidSignature(XmlService.SignXml("<HSTH01BH><DS_CHITIET Id=\"a\"><MA_BN>BN01</MA_BN></DS_CHITIET><CHUKYDONVI /></HSTH01BH>", serial), "a");
         }
 
         [Fact]
