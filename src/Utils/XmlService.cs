@@ -64,9 +64,7 @@ namespace DoiChieuTT12
         {
             if (value == null || value == DBNull.Value) return "";
 
-            string result = value.ToString().Trim();
-
-            return result;
+            return value.ToString().Trim();
         }
 
 
